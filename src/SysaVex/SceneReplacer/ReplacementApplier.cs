@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using LethalLevelLoader;
 using SysaVex;
+using Plugin = SysaVex.Plugin;
 using UnityEngine;
 
 namespace SceneReplacer

@@ -1,0 +1,164 @@
+using System;
+using System.Linq;
+using SceneReplacer;
+using Stubs;
+using Unity.Netcode;
+using SysaVex;
+using UnityEditor;
+using UnityEngine;
+
+namespace Example
+{
+    // Plays the host: BepInEx, LethalLevelLoader, the Unity editor and the game, job by job, and
+    // prints what SysaVex did. Its own log lines show as [Info   :    SysaVex].
+    internal static class Program
+    {
+        private static void Main()
+        {
+            UnityEngine.Random.InitState(1);
+            Console.WriteLine("== 1. BepInEx loads the plug-in");
+            Moon.LoadPlugin();
+
+            Console.WriteLine("\n== 2. LethalLevelLoader loads two moons and a Scene Replacer in a bundle");
+            Moon.AddLevel("220 Assurance", "Level2Assurance");
+            Moon.AddLevel("56 Vow", "Level3Vow");
+            LethalLevelLoader.PatchedContent.AllLevelSceneNames.Add("QuameliaAssurance");   // from the scene bundle
+            new AssetBundle("quamelia.lethalbundle", false, Moon.ReplacerAsset("Quamelia Scene Replacer",
+                new SceneReplacement { originalSceneName = "Level2Assurance", replacementSceneName = "QuameliaAssurance" },
+                new SceneReplacement { originalSceneName = "Level3Vow", replacementSceneName = "QuameliaVow" }));
+            new AssetBundle("quameliascenes.lethalbundle", true);
+            PrintLevels("before");
+            Moon.FinishLoading();
+            PrintLevels("after");
+
+            Console.WriteLine("\n== 3. The editor: a scene and a cube dropped on a Scene Replacer entry");
+            SceneReplacement entry = new SceneReplacement
+            {
+                dropOriginalSceneHere = new SceneAsset { name = "Level2Assurance" },
+                replacementSceneName = "MyAssurance",
+                dropReplacementSceneHere = new GameObject("Cube"),
+            };
+            Host.Validate(Moon.ReplacerAsset("New Scene Replacer", entry));
+            Console.WriteLine($"original: '{entry.originalSceneName}' (box {Box(entry.dropOriginalSceneHere)}), " +
+                $"replacement: '{entry.replacementSceneName}' (box {Box(entry.dropReplacementSceneHere)})");
+
+            Console.WriteLine("\n== 4. The game spawns an Old Bird that carries Marching Birds");
+            Moon moon = new Moon();
+            moon.SquadSettings.minTimeBetweenFlights = 10f;
+            moon.SquadSettings.maxTimeBetweenFlights = 10f;
+            RadMechAI first = moon.SpawnOldBird(Vector3.zero, 0f);
+            MarchingBirds squad = first.GetComponent<MarchingBirds>();
+            Host.Run(1f);
+            Console.WriteLine($"t={Time.time:0.0}: {Moon.NestsLeft} nests behind it: " + string.Join(" ",
+                Resources.FindObjectsOfTypeAll<EnemyAINestSpawnObject>().Where(n => n.GetComponent<NetworkObject>().IsSpawned).Select(n => n.transform.position)));
+            Host.Run(9f);
+            PrintBirds();
+            Console.WriteLine($"nests left: {Moon.NestsLeft}");
+
+            Console.WriteLine("\n== 5. It forms a cube behind the giant leader and marches after it, turning as a block");
+            Host.Run(10f);
+            PrintBirds();
+            Host.Run(4f);
+            PrintBirds();
+
+            Console.WriteLine("\n== 6. Group flights: the block lands around a far node; a player under the next one is dived on");
+            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
+            RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
+            PrintBirds();
+            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
+            Vector3 divePoint = Leader.transform.position + Leader.transform.rotation * new Vector3(20f, 0f, 40f);
+            moon.Player.transform.position = divePoint;
+            Host.Run(3f);
+            Vector3 shed = new Vector3(170f, 0f, -170f);
+            moon.Player.transform.position = shed;   // ducks into a shed before they land
+            RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
+            Console.WriteLine($"t={Time.time:0.0}: landed around the spot the player stood on: " +
+                string.Join(" ", Moon.Birds.Select(b => b.transform.position - divePoint)));
+
+            Console.WriteLine("\n== 7. The player walks up to the squad: the leader sees them and tells the others");
+            GameObject shedWalls = new GameObject("Shed");
+            shedWalls.AddComponent<BoxCollider>();
+            shedWalls.transform.position = shed;
+            shedWalls.transform.localScale = new Vector3(6f, 6f, 6f);
+            Host.Run(6f);
+            moon.Player.transform.position = Leader.transform.position + Leader.transform.rotation * new Vector3(0f, 0f, 55f);
+            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 1));
+            Host.Run(0.5f);
+            foreach (RadMechAI bird in Moon.Birds)
+            {
+                Console.WriteLine($"{Name(bird)}: state {bird.currentBehaviourStateIndex}, target " +
+                    $"{bird.targetedThreat.threatScript.GetThreatTransform().gameObject.name}, alerted {bird.isAlerted}");
+            }
+
+            Console.WriteLine("\n== 8. The player hides in the shed: the squad rampages, then regroups");
+            moon.Player.transform.position = shed;
+            RunUntil(() => Moon.Missiles.Length > 0);
+            Host.Run(squad.rampageDuration);
+            Console.WriteLine($"t={Time.time:0.0}: {Moon.Missiles.Length} rockets, pitched " +
+                $"{Moon.Missiles.Min(m => m.transform.eulerAngles.x):0}-{Moon.Missiles.Max(m => m.transform.eulerAngles.x):0} degrees down");
+            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));   // marching again, so flying again
+            PrintBirds();
+
+            Console.WriteLine("\n== 9. A malfunction: a bird falls over, its legs running, and gets up");
+            squad.fallChancePerMinute = 100f;
+            RunUntil(() => Moon.Birds.Any(b => b.creatureAnimator.speed > 1f));
+            RadMechAI fallen = Moon.Birds.First(b => b.creatureAnimator.speed > 1f);
+            Host.Run(0.5f);
+            PrintFall(fallen);
+            RunUntil(() => fallen.creatureAnimator.speed == 1f && fallen.creatureAnimator.transform.localPosition.y == 0f);
+            PrintFall(fallen);
+
+            Console.WriteLine("\n== 10. The squad's own bird is destroyed: the others get their values back");
+            RunUntil(() => Moon.Birds.Any(b => b.creatureAnimator.speed > 1f));
+            Host.Run(0.5f);
+            PrintFall(Moon.Birds.First(b => b.creatureAnimator.speed > 1f));
+            UnityEngine.Object.Destroy(first.gameObject);
+            foreach (RadMechAI bird in Moon.Birds)
+            {
+                Console.WriteLine($"{Name(bird)}: search in progress {bird.searchForPlayers.inProgress}, step speed {bird.stepMovementSpeed}, " +
+                    $"time to take step {bird.timeToTakeStep}, animator speed {bird.creatureAnimator.speed}, " +
+                    $"model tilt {bird.creatureAnimator.transform.localRotation.eulerAngles.z:0}");
+            }
+        }
+
+        private static string Name(RadMechAI bird) => $"bird {Array.IndexOf(Moon.Birds, bird)}";
+
+        private static void PrintFall(RadMechAI bird)
+        {
+            Transform model = bird.creatureAnimator.transform;
+            Console.WriteLine($"t={Time.time:0.0}: {Name(bird)}: animator speed {bird.creatureAnimator.speed}, model tilt " +
+                $"{model.localRotation.eulerAngles.z:0}, lifted {model.localPosition.y:0.00}, step speed {bird.stepMovementSpeed}");
+        }
+
+        private static RadMechAI Leader => Moon.Birds.OrderByDescending(b => b.transform.localScale.x).First();
+
+        private static void RunUntil(Func<bool> done)
+        {
+            for (int frame = 0; frame < 5000 && !done(); frame++)
+            {
+                Host.Step();
+            }
+        }
+
+        // Each bird as seen from the leader, which faces +z here.
+        private static void PrintBirds()
+        {
+            RadMechAI leader = Leader;
+            Quaternion toLeader = Quaternion.Euler(0f, -leader.transform.eulerAngles.y, 0f);
+            Console.WriteLine($"t={Time.time:0.0}: leader at {leader.transform.position} facing {leader.transform.eulerAngles.y:0}, " +
+                $"size {leader.transform.localScale.x:0.00}; the others from it: " +
+                string.Join(" ", Moon.Birds.Where(b => b != leader).Select(b => toLeader * (b.transform.position - leader.transform.position))));
+        }
+
+        private static string Box(UnityEngine.Object slot) => slot == null ? "emptied" : "still full";
+
+        private static void PrintLevels(string when)
+        {
+            foreach (LethalLevelLoader.ExtendedLevel level in LethalLevelLoader.PatchedContent.ExtendedLevels)
+            {
+                Console.WriteLine($"{when}: {level.SelectableLevel.PlanetName}: sceneName {level.SelectableLevel.sceneName}, " +
+                    $"selections {string.Join(", ", level.SceneSelections.Select(s => s.Name))}");
+            }
+        }
+    }
+}
