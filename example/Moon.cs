@@ -102,11 +102,18 @@ namespace Example
             return bird.GetComponent<RadMechAI>();
         }
 
+        // A spot by a transform, in its own heading: x to its right, z ahead.
+        internal static Vector3 Ahead(Transform transform, float x, float z)
+        {
+            return transform.position + Quaternion.Euler(0f, transform.eulerAngles.y, 0f) * new Vector3(x, 0f, z);
+        }
+
         internal static RadMechAI[] Birds => Resources.FindObjectsOfTypeAll<RadMechAI>().Where(bird => bird.IsSpawned).ToArray();
 
         internal static GameObject[] Missiles => Resources.FindObjectsOfTypeAll<GameObject>().Where(o => o.name == "RadMechMissile").ToArray();
 
-        internal static int NestsLeft => Resources.FindObjectsOfTypeAll<EnemyAINestSpawnObject>().Count(nest => nest.GetComponent<NetworkObject>().IsSpawned);
+        internal static EnemyAINestSpawnObject[] Nests =>
+            Resources.FindObjectsOfTypeAll<EnemyAINestSpawnObject>().Where(nest => nest.GetComponent<NetworkObject>().IsSpawned).ToArray();
 
         internal static Transform Child(GameObject parent, string name, Vector3 localPosition)
         {

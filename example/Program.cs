@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
+using LethalLevelLoader;
 using SceneReplacer;
 using Stubs;
-using Unity.Netcode;
 using SysaVex;
 using UnityEditor;
 using UnityEngine;
@@ -22,7 +22,7 @@ namespace Example
             Console.WriteLine("\n== 2. LethalLevelLoader loads two moons and a Scene Replacer in a bundle");
             Moon.AddLevel("220 Assurance", "Level2Assurance");
             Moon.AddLevel("56 Vow", "Level3Vow");
-            LethalLevelLoader.PatchedContent.AllLevelSceneNames.Add("QuameliaAssurance");   // from the scene bundle
+            PatchedContent.AllLevelSceneNames.Add("QuameliaAssurance");   // from the scene bundle
             new AssetBundle("quamelia.lethalbundle", false, Moon.ReplacerAsset("Quamelia Scene Replacer",
                 new SceneReplacement { originalSceneName = "Level2Assurance", replacementSceneName = "QuameliaAssurance" },
                 new SceneReplacement { originalSceneName = "Level3Vow", replacementSceneName = "QuameliaVow" }));
@@ -49,11 +49,10 @@ namespace Example
             RadMechAI first = moon.SpawnOldBird(Vector3.zero, 0f);
             MarchingBirds squad = first.GetComponent<MarchingBirds>();
             Host.Run(1f);
-            Console.WriteLine($"t={Time.time:0.0}: {Moon.NestsLeft} nests behind it: " + string.Join(" ",
-                Resources.FindObjectsOfTypeAll<EnemyAINestSpawnObject>().Where(n => n.GetComponent<NetworkObject>().IsSpawned).Select(n => n.transform.position)));
+            Console.WriteLine($"t={Time.time:0.0}: {Moon.Nests.Length} nests behind it: " + string.Join(" ", Moon.Nests.Select(n => n.transform.position)));
             Host.Run(9f);
             PrintBirds();
-            Console.WriteLine($"nests left: {Moon.NestsLeft}");
+            Console.WriteLine($"nests left: {Moon.Nests.Length}");
 
             Console.WriteLine("\n== 5. It forms a cube behind the giant leader and marches after it, turning as a block");
             Host.Run(10f);
@@ -66,7 +65,7 @@ namespace Example
             RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
             PrintBirds();
             RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
-            Vector3 divePoint = Leader.transform.position + Leader.transform.rotation * new Vector3(20f, 0f, 40f);
+            Vector3 divePoint = Moon.Ahead(Leader.transform, 20f, 40f);
             moon.Player.transform.position = divePoint;
             Host.Run(3f);
             Vector3 shed = new Vector3(170f, 0f, -170f);
@@ -76,12 +75,14 @@ namespace Example
                 string.Join(" ", Moon.Birds.Select(b => b.transform.position - divePoint)));
 
             Console.WriteLine("\n== 7. The player walks up to the squad: the leader sees them and tells the others");
+            squad.minTimeBetweenFlights = 60f;   // no more flights from here on
+            squad.maxTimeBetweenFlights = 60f;
             GameObject shedWalls = new GameObject("Shed");
             shedWalls.AddComponent<BoxCollider>();
             shedWalls.transform.position = shed;
             shedWalls.transform.localScale = new Vector3(6f, 6f, 6f);
             Host.Run(6f);
-            moon.Player.transform.position = Leader.transform.position + Leader.transform.rotation * new Vector3(0f, 0f, 55f);
+            moon.Player.transform.position = Moon.Ahead(Leader.transform, 0f, 55f);
             RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 1));
             Host.Run(0.5f);
             foreach (RadMechAI bird in Moon.Birds)
@@ -96,7 +97,7 @@ namespace Example
             Host.Run(squad.rampageDuration);
             Console.WriteLine($"t={Time.time:0.0}: {Moon.Missiles.Length} rockets, pitched " +
                 $"{Moon.Missiles.Min(m => m.transform.eulerAngles.x):0}-{Moon.Missiles.Max(m => m.transform.eulerAngles.x):0} degrees down");
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));   // marching again, so flying again
+            Host.Run(25f);
             PrintBirds();
 
             Console.WriteLine("\n== 9. A malfunction: a bird falls over, its legs running, and gets up");
@@ -154,7 +155,7 @@ namespace Example
 
         private static void PrintLevels(string when)
         {
-            foreach (LethalLevelLoader.ExtendedLevel level in LethalLevelLoader.PatchedContent.ExtendedLevels)
+            foreach (ExtendedLevel level in PatchedContent.ExtendedLevels)
             {
                 Console.WriteLine($"{when}: {level.SelectableLevel.PlanetName}: sceneName {level.SelectableLevel.sceneName}, " +
                     $"selections {string.Join(", ", level.SceneSelections.Select(s => s.Name))}");

@@ -13,7 +13,7 @@ namespace BepInEx
             this.Name = Name;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
     }
 
     public class BepInDependency : Attribute
@@ -21,7 +21,6 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }

@@ -22,7 +22,7 @@ namespace Unity.Netcode
 
         public static NetworkManager Singleton { get; private set; }
 
-        public bool IsServer { get; private set; }
+        internal bool IsServer { get; private set; }
 
         private void Awake()
         {

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Example;
 using Stubs;
 using SysaVex;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -31,6 +33,8 @@ namespace Tests
             Host.Run(11f);
             return first;
         }
+
+        private static bool AnyFlying => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2);
 
         private static RadMechAI Leader => Moon.Birds.OrderByDescending(b => b.transform.localScale.x).First();
 
@@ -65,8 +69,8 @@ namespace Tests
         {
             RadMechAI first = moon.SpawnOldBird(Vector3.zero, 0f);
             Host.Run(1f);
-            Assert.Equal(6, Moon.NestsLeft);
-            Assert.All(Resources.FindObjectsOfTypeAll<EnemyAINestSpawnObject>().Skip(1), nest => Assert.True(nest.transform.position.z <= -10f));
+            Assert.Equal(6, Moon.Nests.Length);
+            Assert.All(Moon.Nests, nest => Assert.True(nest.transform.position.z <= -10f));
 
             Host.Run(10f);
 
@@ -75,7 +79,7 @@ namespace Tests
             Assert.All(hatched, bird => Assert.True(bird.GetComponent<MarchingBirds>().spawnedBySquad));
             Assert.Single(Moon.Birds, bird => bird.transform.localScale.x > 1f);
             Assert.InRange(Leader.transform.localScale.x, settings.minLeaderSize, settings.maxLeaderSize);
-            Assert.Equal(0, Moon.NestsLeft);
+            Assert.Empty(Moon.Nests);
             Assert.Equal(1, Count(Log.ToString(), "hatched a squad of 6"));
         }
 
@@ -86,7 +90,7 @@ namespace Tests
             Hatch();
 
             Assert.Single(Moon.Birds);
-            Assert.Equal(0, Moon.NestsLeft);
+            Assert.Empty(Moon.Nests);
             Assert.Contains("no Old Bird EnemyType named 'RadMechh' is loaded", Log.ToString());
         }
 
@@ -111,7 +115,7 @@ namespace Tests
             settings.minTimeBetweenFlights = 5f;
             settings.maxTimeBetweenFlights = 5f;
             Hatch();
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
+            RunUntil(() => AnyFlying);
             Assert.All(Moon.Birds, bird => Assert.Equal(2, bird.currentBehaviourStateIndex));
             Assert.Contains("squad taking off (7 flying)", Log.ToString());
 
@@ -119,7 +123,7 @@ namespace Tests
             Assert.Contains(moon.RoundManager.outsideAINodes, node => Vector3.Distance(node.transform.position, Leader.transform.position) < 0.1f);
             Assert.Equal(Cube, Block());
 
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
+            RunUntil(() => AnyFlying);
             Assert.Equal(2, Count(Log.ToString(), "squad taking off"));
         }
 
@@ -128,8 +132,8 @@ namespace Tests
         {
             settings.groupFlights = true;
             Hatch();
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2), 120f);
-            Vector3 player = Leader.transform.position + Leader.transform.rotation * new Vector3(30f, 0f, 30f);
+            RunUntil(() => AnyFlying, 120f);
+            Vector3 player = Moon.Ahead(Leader.transform, 30f, 30f);
             moon.Player.transform.position = player;
 
             RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex != 2));
@@ -144,7 +148,7 @@ namespace Tests
             settings.groupFlights = true;
             settings.fallChancePerFlight = 100f;
             Hatch();
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2), 120f);
+            RunUntil(() => AnyFlying, 120f);
             Host.Run(2.5f);
             Assert.All(Moon.Birds, bird => Assert.Equal(1f, bird.creatureAnimator.speed));
 
@@ -171,7 +175,7 @@ namespace Tests
         // The player steps out 55 m ahead of the marching leader: only the leader sees them.
         private void PlayerAheadOfTheLeader()
         {
-            moon.Player.transform.position = Leader.transform.position + Leader.transform.rotation * new Vector3(0f, 0f, 55f);
+            moon.Player.transform.position = Moon.Ahead(Leader.transform, 0f, 55f);
             RunUntil(() => Leader.currentBehaviourStateIndex == 1);
             Host.Run(0.3f);
         }
@@ -220,7 +224,8 @@ namespace Tests
             GameObject shed = new GameObject("Shed");
             shed.AddComponent<BoxCollider>();
             shed.transform.localScale = new Vector3(6f, 6f, 6f);
-            shed.transform.position = moon.Player.transform.position += new Vector3(0f, 0f, 20f);
+            moon.Player.transform.position += new Vector3(0f, 0f, 20f);
+            shed.transform.position = moon.Player.transform.position;
             float hidden = Time.time;
             RunUntil(() => Log.ToString().Contains("rampage!"));
             Assert.True(Time.time - hidden >= settings.loseSightTime);
@@ -244,7 +249,7 @@ namespace Tests
             }
             Assert.True(rockets > 10);
 
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2), 70f);
+            RunUntil(() => AnyFlying, 70f);
             Assert.Equal(rockets, Moon.Missiles.Length);
         }
 
@@ -294,6 +299,29 @@ namespace Tests
                 Assert.Equal(0f, Tilt(bird));
                 Assert.Equal(Vector3.zero, bird.creatureAnimator.transform.localPosition);
             });
+        }
+
+        [Fact]
+        public void AFallForABirdNotSpawnedYetWaitsForItButNotForever()
+        {
+            MarchingBirds squad = moon.SpawnOldBird(Vector3.zero, 0f).GetComponent<MarchingBirds>();
+            MethodInfo fallRpc = typeof(MarchingBirds).GetMethod("SetBirdFallenClientRpc", BindingFlags.Instance | BindingFlags.NonPublic);
+            NetworkObject soon = UnityEngine.Object.Instantiate(moon.BirdType.enemyPrefab, Vector3.zero, default).GetComponent<NetworkObject>();
+            NetworkObject late = UnityEngine.Object.Instantiate(moon.BirdType.enemyPrefab, Vector3.zero, default).GetComponent<NetworkObject>();
+            // as a client's netcode delivers the server's rpc before its copy of the bird exists
+            fallRpc.Invoke(squad, new object[] { (NetworkObjectReference)soon, true, 80f, 10f });
+            fallRpc.Invoke(squad, new object[] { (NetworkObjectReference)late, true, 80f, 10f });
+            Host.Step();
+            Assert.Equal(1f, soon.GetComponent<RadMechAI>().creatureAnimator.speed);
+
+            soon.Spawn();
+            Host.Step();
+            Assert.Equal(10f, soon.GetComponent<RadMechAI>().creatureAnimator.speed);
+
+            Host.Run(11f);
+            late.Spawn();
+            Host.Step();
+            Assert.Equal(1f, late.GetComponent<RadMechAI>().creatureAnimator.speed);
         }
     }
 }

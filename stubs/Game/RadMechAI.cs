@@ -24,6 +24,7 @@ public class RadMechAI : EnemyAI
     public bool isAlerted;
 
     // read by name by SysaVex's RadMechInternals
+#pragma warning disable CS0414
     private bool hasLOS;
     private float losTimer;
     private bool lostCreatureInChase;
@@ -31,6 +32,7 @@ public class RadMechAI : EnemyAI
     private bool inFlyingMode;
     private bool changedDirectionInFlight;
     private Vector3 landingPosition;
+#pragma warning restore CS0414
 
     private float takeOffStart;
 

@@ -155,7 +155,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool isPrefab;
 
-        public int layer;
+        internal int layer;
 
         public GameObject(string name)
         {
@@ -240,7 +240,7 @@ namespace UnityEngine
         private Transform parentTransform;
 
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Quaternion localRotation { get; set; } = Quaternion.Euler(0f, 0f, 0f);
         public Vector3 localScale { get; set; } = Vector3.one;
 
         // Setting the parent keeps the world position and rotation, as Unity's parent setter does.
@@ -266,7 +266,7 @@ namespace UnityEngine
                 : Vector3.Scale(Quaternion.Inverse(parent.rotation) * (value - parent.position), parent.lossyScale.Reciprocal());
         }
 
-        public Quaternion rotation
+        internal Quaternion rotation
         {
             get => parent == null ? localRotation : parent.rotation * localRotation;
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
