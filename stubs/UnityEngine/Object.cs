@@ -47,16 +47,14 @@ namespace UnityEngine
             copy.name = original.name + "(Clone)";
             copy.transform.position = position;
             copy.transform.rotation = rotation;
-            foreach (KeyValuePair<Object, Object> pair in copies)
+            List<KeyValuePair<Object, Object>> components = copies.Where(pair => pair.Key is Component && !(pair.Key is Transform)).ToList();
+            foreach (KeyValuePair<Object, Object> pair in components)
             {
-                if (pair.Key is Component source && !(source is Transform))
-                {
-                    CopyFields(source, pair.Value, copies);
-                }
+                CopyFields(pair.Key, pair.Value, copies);
             }
-            foreach (Object component in copies.Values.Where(c => c is Component && !(c is Transform)).ToList())
+            foreach (KeyValuePair<Object, Object> pair in components)
             {
-                Send(component, "Awake");
+                Send(pair.Value, "Awake");
             }
             return copy;
         }
