@@ -110,6 +110,37 @@ namespace Example
 
         internal static RadMechAI[] Birds => Resources.FindObjectsOfTypeAll<RadMechAI>().Where(bird => bird.IsSpawned).ToArray();
 
+        internal static RadMechAI Leader => Birds.OrderByDescending(bird => bird.transform.localScale.x).First();
+
+        internal static bool AnyFlying => Birds.Any(bird => bird.currentBehaviourStateIndex == 2);
+
+        // The other birds as seen from the leader, which faces +z here.
+        internal static Vector3[] FromLeader()
+        {
+            RadMechAI leader = Leader;
+            Quaternion toLeader = Quaternion.Euler(0f, -leader.transform.eulerAngles.y, 0f);
+            return Birds.Where(bird => bird != leader).Select(bird => toLeader * (bird.transform.position - leader.transform.position)).ToArray();
+        }
+
+        // Frames until done, for at most that many seconds; says whether it got done.
+        internal static bool RunUntil(System.Func<bool> done, float seconds = 250f)
+        {
+            for (float end = Time.time + seconds; !done() && Time.time < end;)
+            {
+                Host.Step();
+            }
+            return done();
+        }
+
+        // A shed the player can hide in: its walls block every bird's sight.
+        internal static void Shed(Vector3 position)
+        {
+            GameObject shed = new GameObject("Shed");
+            shed.AddComponent<BoxCollider>();
+            shed.transform.position = position;
+            shed.transform.localScale = new Vector3(6f, 6f, 6f);
+        }
+
         internal static GameObject[] Missiles => Resources.FindObjectsOfTypeAll<GameObject>().Where(o => o.name == "RadMechMissile").ToArray();
 
         internal static EnemyAINestSpawnObject[] Nests =>

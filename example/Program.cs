@@ -61,29 +61,26 @@ namespace Example
             PrintBirds();
 
             Console.WriteLine("\n== 6. Group flights: the block lands around a far node; a player under the next one is dived on");
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
-            RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
+            Moon.RunUntil(() => Moon.AnyFlying);
+            Moon.RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
             PrintBirds();
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2));
-            Vector3 divePoint = Moon.Ahead(Leader.transform, 20f, 40f);
+            Moon.RunUntil(() => Moon.AnyFlying);
+            Vector3 divePoint = Moon.Ahead(Moon.Leader.transform, 20f, 40f);
             moon.Player.transform.position = divePoint;
             Host.Run(3f);
             Vector3 shed = new Vector3(170f, 0f, -170f);
             moon.Player.transform.position = shed;   // ducks into a shed before they land
-            RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
+            Moon.RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
             Console.WriteLine($"t={Time.time:0.0}: landed around the spot the player stood on: " +
                 string.Join(" ", Moon.Birds.Select(b => b.transform.position - divePoint)));
 
             Console.WriteLine("\n== 7. The player walks up to the squad: the leader sees them and tells the others");
             squad.minTimeBetweenFlights = 60f;   // no more flights from here on
             squad.maxTimeBetweenFlights = 60f;
-            GameObject shedWalls = new GameObject("Shed");
-            shedWalls.AddComponent<BoxCollider>();
-            shedWalls.transform.position = shed;
-            shedWalls.transform.localScale = new Vector3(6f, 6f, 6f);
+            Moon.Shed(shed);
             Host.Run(6f);
-            moon.Player.transform.position = Moon.Ahead(Leader.transform, 0f, 55f);
-            RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 1));
+            moon.Player.transform.position = Moon.Ahead(Moon.Leader.transform, 0f, 55f);
+            Moon.RunUntil(() => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 1));
             Host.Run(0.5f);
             foreach (RadMechAI bird in Moon.Birds)
             {
@@ -93,7 +90,7 @@ namespace Example
 
             Console.WriteLine("\n== 8. The player hides in the shed: the squad rampages, then regroups");
             moon.Player.transform.position = shed;
-            RunUntil(() => Moon.Missiles.Length > 0);
+            Moon.RunUntil(() => Moon.Missiles.Length > 0);
             Host.Run(squad.rampageDuration);
             Console.WriteLine($"t={Time.time:0.0}: {Moon.Missiles.Length} rockets, pitched " +
                 $"{Moon.Missiles.Min(m => m.transform.eulerAngles.x):0}-{Moon.Missiles.Max(m => m.transform.eulerAngles.x):0} degrees down");
@@ -102,15 +99,15 @@ namespace Example
 
             Console.WriteLine("\n== 9. A malfunction: a bird falls over, its legs running, and gets up");
             squad.fallChancePerMinute = 100f;
-            RunUntil(() => Moon.Birds.Any(b => b.creatureAnimator.speed > 1f));
+            Moon.RunUntil(() => Moon.Birds.Any(b => b.creatureAnimator.speed > 1f));
             RadMechAI fallen = Moon.Birds.First(b => b.creatureAnimator.speed > 1f);
             Host.Run(0.5f);
             PrintFall(fallen);
-            RunUntil(() => fallen.creatureAnimator.speed == 1f && fallen.creatureAnimator.transform.localPosition.y == 0f);
+            Moon.RunUntil(() => fallen.creatureAnimator.speed == 1f && fallen.creatureAnimator.transform.localPosition.y == 0f);
             PrintFall(fallen);
 
             Console.WriteLine("\n== 10. The squad's own bird is destroyed: the others get their values back");
-            RunUntil(() => Moon.Birds.Any(b => b.creatureAnimator.speed > 1f));
+            Moon.RunUntil(() => Moon.Birds.Any(b => b.creatureAnimator.speed > 1f));
             Host.Run(0.5f);
             PrintFall(Moon.Birds.First(b => b.creatureAnimator.speed > 1f));
             UnityEngine.Object.Destroy(first.gameObject);
@@ -131,24 +128,11 @@ namespace Example
                 $"{model.localRotation.eulerAngles.z:0}, lifted {model.localPosition.y:0.00}, step speed {bird.stepMovementSpeed}");
         }
 
-        private static RadMechAI Leader => Moon.Birds.OrderByDescending(b => b.transform.localScale.x).First();
-
-        private static void RunUntil(Func<bool> done)
-        {
-            for (int frame = 0; frame < 5000 && !done(); frame++)
-            {
-                Host.Step();
-            }
-        }
-
-        // Each bird as seen from the leader, which faces +z here.
         private static void PrintBirds()
         {
-            RadMechAI leader = Leader;
-            Quaternion toLeader = Quaternion.Euler(0f, -leader.transform.eulerAngles.y, 0f);
+            RadMechAI leader = Moon.Leader;
             Console.WriteLine($"t={Time.time:0.0}: leader at {leader.transform.position} facing {leader.transform.eulerAngles.y:0}, " +
-                $"size {leader.transform.localScale.x:0.00}; the others from it: " +
-                string.Join(" ", Moon.Birds.Where(b => b != leader).Select(b => toLeader * (b.transform.position - leader.transform.position))));
+                $"size {leader.transform.localScale.x:0.00}; the others from it: {string.Join(" ", Moon.FromLeader())}");
         }
 
         private static string Box(UnityEngine.Object slot) => slot == null ? "emptied" : "still full";

@@ -34,16 +34,9 @@ namespace Tests
             return first;
         }
 
-        private static bool AnyFlying => Moon.Birds.Any(b => b.currentBehaviourStateIndex == 2);
-
-        private static RadMechAI Leader => Moon.Birds.OrderByDescending(b => b.transform.localScale.x).First();
-
         private static void RunUntil(Func<bool> done, float seconds = 60f)
         {
-            for (float end = Time.time + seconds; !done(); Host.Step())
-            {
-                Assert.True(Time.time < end, "timed out");
-            }
+            Assert.True(Moon.RunUntil(done, seconds), "timed out");
         }
 
         // How far the bird's model is tipped onto its side, either side.
@@ -54,10 +47,8 @@ namespace Tests
         // The followers as seen from the leader, in formation spacings: x across, rows back from the leader's gap.
         private HashSet<(int, int)> Block()
         {
-            RadMechAI leader = Leader;
-            float gap = settings.formationSpacing * (0.5f + 0.5f * leader.transform.localScale.x);
-            Quaternion toLeader = Quaternion.Euler(0f, -leader.transform.eulerAngles.y, 0f);
-            return Moon.Birds.Where(b => b != leader).Select(b => toLeader * (b.transform.position - leader.transform.position))
+            float gap = settings.formationSpacing * (0.5f + 0.5f * Moon.Leader.transform.localScale.x);
+            return Moon.FromLeader()
                 .Select(o => ((int)Math.Round(o.x / settings.formationSpacing), (int)Math.Round((o.z + gap) / settings.formationSpacing)))
                 .ToHashSet();
         }
@@ -78,7 +69,7 @@ namespace Tests
             Assert.Equal(6, hatched.Length);
             Assert.All(hatched, bird => Assert.True(bird.GetComponent<MarchingBirds>().spawnedBySquad));
             Assert.Single(Moon.Birds, bird => bird.transform.localScale.x > 1f);
-            Assert.InRange(Leader.transform.localScale.x, settings.minLeaderSize, settings.maxLeaderSize);
+            Assert.InRange(Moon.Leader.transform.localScale.x, settings.minLeaderSize, settings.maxLeaderSize);
             Assert.Empty(Moon.Nests);
             Assert.Equal(1, Count(Log.ToString(), "hatched a squad of 6"));
         }
@@ -100,11 +91,11 @@ namespace Tests
             Hatch();
             RunUntil(() => Block().SetEquals(Cube));
 
-            Vector3 start = Leader.transform.position;
-            Vector3 waypoint = Leader.destination;
+            Vector3 start = Moon.Leader.transform.position;
+            Vector3 waypoint = Moon.Leader.destination;
             Assert.Contains(moon.RoundManager.outsideAINodes, node => node.transform.position.Equals(waypoint));
             Host.Run(5f);
-            Assert.True(Vector3.Distance(Leader.transform.position, waypoint) < Vector3.Distance(start, waypoint) - 15f);
+            Assert.True(Vector3.Distance(Moon.Leader.transform.position, waypoint) < Vector3.Distance(start, waypoint) - 15f);
             Assert.Equal(Cube, Block());
         }
 
@@ -115,15 +106,15 @@ namespace Tests
             settings.minTimeBetweenFlights = 5f;
             settings.maxTimeBetweenFlights = 5f;
             Hatch();
-            RunUntil(() => AnyFlying);
+            RunUntil(() => Moon.AnyFlying);
             Assert.All(Moon.Birds, bird => Assert.Equal(2, bird.currentBehaviourStateIndex));
             Assert.Contains("squad taking off (7 flying)", Log.ToString());
 
             RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex == 0));
-            Assert.Contains(moon.RoundManager.outsideAINodes, node => Vector3.Distance(node.transform.position, Leader.transform.position) < 0.1f);
+            Assert.Contains(moon.RoundManager.outsideAINodes, node => Vector3.Distance(node.transform.position, Moon.Leader.transform.position) < 0.1f);
             Assert.Equal(Cube, Block());
 
-            RunUntil(() => AnyFlying);
+            RunUntil(() => Moon.AnyFlying);
             Assert.Equal(2, Count(Log.ToString(), "squad taking off"));
         }
 
@@ -132,8 +123,8 @@ namespace Tests
         {
             settings.groupFlights = true;
             Hatch();
-            RunUntil(() => AnyFlying, 120f);
-            Vector3 player = Moon.Ahead(Leader.transform, 30f, 30f);
+            RunUntil(() => Moon.AnyFlying, 120f);
+            Vector3 player = Moon.Ahead(Moon.Leader.transform, 30f, 30f);
             moon.Player.transform.position = player;
 
             RunUntil(() => Moon.Birds.All(b => b.currentBehaviourStateIndex != 2));
@@ -148,7 +139,7 @@ namespace Tests
             settings.groupFlights = true;
             settings.fallChancePerFlight = 100f;
             Hatch();
-            RunUntil(() => AnyFlying, 120f);
+            RunUntil(() => Moon.AnyFlying, 120f);
             Host.Run(2.5f);
             Assert.All(Moon.Birds, bird => Assert.Equal(1f, bird.creatureAnimator.speed));
 
@@ -175,8 +166,8 @@ namespace Tests
         // The player steps out 55 m ahead of the marching leader: only the leader sees them.
         private void PlayerAheadOfTheLeader()
         {
-            moon.Player.transform.position = Moon.Ahead(Leader.transform, 0f, 55f);
-            RunUntil(() => Leader.currentBehaviourStateIndex == 1);
+            moon.Player.transform.position = Moon.Ahead(Moon.Leader.transform, 0f, 55f);
+            RunUntil(() => Moon.Leader.currentBehaviourStateIndex == 1);
             Host.Run(0.3f);
         }
 
@@ -188,13 +179,13 @@ namespace Tests
             settings.alertWholeSquad = alertWholeSquad;
             Hatch();
             RunUntil(() => Block().SetEquals(Cube));
-            RadMechAI flyer = Moon.Birds.First(b => b != Leader);
+            RadMechAI flyer = Moon.Birds.First(b => b != Moon.Leader);
             flyer.SwitchToBehaviourState(2);   // an Old Bird takes off by itself now and then
             RunUntil(() => RadMechInternals.InSky(flyer));
 
             PlayerAheadOfTheLeader();
 
-            RadMechAI[] told = Moon.Birds.Where(b => b != Leader && b != flyer).ToArray();
+            RadMechAI[] told = Moon.Birds.Where(b => b != Moon.Leader && b != flyer).ToArray();
             Assert.All(told, bird => Assert.Same(moon.Player, bird.targetedThreat.threatScript));
             Assert.All(told, bird => Assert.Equal(alertWholeSquad, bird.isAlerted));
             Vector3 landing = RadMechInternals.LandingPosition(flyer) - moon.Player.transform.position;
@@ -221,11 +212,8 @@ namespace Tests
             PlayerAheadOfTheLeader();
 
             // the player goes into a shed, out of every bird's sight
-            GameObject shed = new GameObject("Shed");
-            shed.AddComponent<BoxCollider>();
-            shed.transform.localScale = new Vector3(6f, 6f, 6f);
             moon.Player.transform.position += new Vector3(0f, 0f, 20f);
-            shed.transform.position = moon.Player.transform.position;
+            Moon.Shed(moon.Player.transform.position);
             float hidden = Time.time;
             RunUntil(() => Log.ToString().Contains("rampage!"));
             Assert.True(Time.time - hidden >= settings.loseSightTime);
@@ -249,7 +237,7 @@ namespace Tests
             }
             Assert.True(rockets > 10);
 
-            RunUntil(() => AnyFlying, 70f);
+            RunUntil(() => Moon.AnyFlying, 70f);
             Assert.Equal(rockets, Moon.Missiles.Length);
         }
 
