@@ -838,9 +838,9 @@ namespace SysaVex
         private static void TakeControl(SquadBird bird)
         {
             RadMechAI ai = bird.Ai;
-            if (((EnemyAI)ai).searchCoroutine != null || !ai.searchForPlayers.inProgress)
+            if (ai.searchCoroutine != null || !ai.searchForPlayers.inProgress)
             {
-                ((EnemyAI)ai).StopSearch(ai.searchForPlayers, false);
+                ai.StopSearch(ai.searchForPlayers, false);
                 ai.searchForPlayers.inProgress = true;
             }
         }
@@ -848,7 +848,7 @@ namespace SysaVex
         private static void MoveTo(SquadBird bird, Vector3 position)
         {
             TakeControl(bird);
-            ((EnemyAI)bird.Ai).SetDestinationToPosition(position);
+            bird.Ai.SetDestinationToPosition(position);
         }
 
         private static void StandStill(SquadBird bird)
@@ -873,7 +873,7 @@ namespace SysaVex
                 if (bird.Alive)
                 {
                     RadMechAI ai = bird.Ai;
-                    if (((EnemyAI)ai).searchCoroutine == null && ai.searchForPlayers.inProgress)
+                    if (ai.searchCoroutine == null && ai.searchForPlayers.inProgress)
                     {
                         // let the bird start its own search again
                         ai.searchForPlayers.inProgress = false;
@@ -1038,7 +1038,7 @@ namespace SysaVex
                 {
                     continue;
                 }
-                if (((EnemyAI)leader.Ai).SetDestinationToPosition(candidate, true))
+                if (leader.Ai.SetDestinationToPosition(candidate, true))
                 {
                     waypoint = candidate;
                     return;
@@ -1084,7 +1084,7 @@ namespace SysaVex
                     bird.DropDuringFlight = Random.Range(0f, 100f) < fallChancePerFlight;
                     bird.DropDelay = Random.Range(1.5f, 4f);
                     bird.Ai.stepMovementSpeed = bird.BaseStepMovementSpeed;
-                    ((EnemyAI)bird.Ai).SwitchToBehaviourState(2);
+                    bird.Ai.SwitchToBehaviourState(2);
                     airborne++;
                 }
             }
@@ -1142,7 +1142,7 @@ namespace SysaVex
                     continue;
                 }
 
-                if (((EnemyAI)bird.Ai).currentBehaviourStateIndex != 2)
+                if (bird.Ai.currentBehaviourStateIndex != 2)
                 {
                     bird.Flying = false;   // back on the ground - walks the rest of the way
                     continue;
@@ -1191,7 +1191,7 @@ namespace SysaVex
                 {
                     continue;
                 }
-                if (!((EnemyAI)ai).CheckLineOfSightForPosition(player.transform.position, 35f, 120, -1f, ai.flyingModeEye))
+                if (!ai.CheckLineOfSightForPosition(player.transform.position, 35f, 120, -1f, ai.flyingModeEye))
                 {
                     continue;
                 }
@@ -1297,7 +1297,7 @@ namespace SysaVex
                     continue;
                 }
                 RadMechAI ai = bird.Ai;
-                if (Time.time >= bird.FallEndTime || ((EnemyAI)ai).currentBehaviourStateIndex != 0)
+                if (Time.time >= bird.FallEndTime || ai.currentBehaviourStateIndex != 0)
                 {
                     EndFall(bird);
                     continue;
@@ -1331,7 +1331,7 @@ namespace SysaVex
             RadMechAI ai = bird.Ai;
             ai.timeToTakeStep = bird.BaseTimeToTakeStep;
             ai.stepMovementSpeed = bird.BaseStepMovementSpeed;
-            if (((EnemyAI)ai).currentBehaviourStateIndex == 0)
+            if (ai.currentBehaviourStateIndex == 0)
             {
                 ai.timeBetweenSteps = VanillaRoamStepGap;
             }
@@ -1364,7 +1364,7 @@ namespace SysaVex
             spotter = null;
             foreach (SquadBird bird in birds)
             {
-                if (((EnemyAI)bird.Ai).currentBehaviourStateIndex != 1)
+                if (bird.Ai.currentBehaviourStateIndex != 1)
                 {
                     continue;
                 }
@@ -1416,7 +1416,7 @@ namespace SysaVex
             bool someoneSees = false;
             foreach (SquadBird bird in birds)
             {
-                if (((EnemyAI)bird.Ai).currentBehaviourStateIndex == 1 && TargetOf(bird) == sharedThreat
+                if (bird.Ai.currentBehaviourStateIndex == 1 && TargetOf(bird) == sharedThreat
                     && RadMechInternals.HasLineOfSight(bird.Ai))
                 {
                     someoneSees = true;
@@ -1437,7 +1437,7 @@ namespace SysaVex
             foreach (SquadBird bird in birds)
             {
                 RadMechAI ai = bird.Ai;
-                switch (((EnemyAI)ai).currentBehaviourStateIndex)
+                switch (ai.currentBehaviourStateIndex)
                 {
                     case 2:
                         // flying: land somewhere near the player, once
@@ -1456,7 +1456,7 @@ namespace SysaVex
                         }
                         break;
                     case 1:
-                        if (((EnemyAI)ai).inSpecialAnimation)
+                        if (ai.inSpecialAnimation)
                         {
                             break;
                         }
@@ -1484,9 +1484,9 @@ namespace SysaVex
             }
             RadMechAI ai = bird.Ai;
             ai.stepMovementSpeed = bird.BaseStepMovementSpeed;
-            ai.SetTargetedThreat(sharedThreat, sharedThreatPosition, Vector3.Distance(((EnemyAI)ai).eye.position, threatTransform.position));
+            ai.SetTargetedThreat(sharedThreat, sharedThreatPosition, Vector3.Distance(ai.eye.position, threatTransform.position));
             ai.focusedThreatTransform = threatTransform;
-            ((EnemyAI)ai).SwitchToBehaviourStateOnLocalClient(1);
+            ai.SwitchToBehaviourStateOnLocalClient(1);
             ai.SetTargetToThreatClientRpc(threatObject, sharedThreatPosition);
             if (alertWholeSquad && !ai.isAlerted)
             {
@@ -1511,9 +1511,9 @@ namespace SysaVex
                 // spread the squad out, a direction each
                 bird.RampageYaw = baseYaw + 360f * i / birds.Count + Random.Range(-15f, 15f);
                 bird.NextRocketTime = Time.time + Random.Range(0.2f, 1.5f);
-                if (((EnemyAI)bird.Ai).currentBehaviourStateIndex == 1 && !((EnemyAI)bird.Ai).inSpecialAnimation)
+                if (bird.Ai.currentBehaviourStateIndex == 1 && !bird.Ai.inSpecialAnimation)
                 {
-                    ((EnemyAI)bird.Ai).SwitchToBehaviourState(0);
+                    bird.Ai.SwitchToBehaviourState(0);
                 }
             }
             Plugin.Log.LogInfo("Marching Birds: lost the player - rampage!");
