@@ -471,8 +471,7 @@ namespace SysaVex
                 }
 
                 NetworkObject nest = squadNests[i];
-                bool hasNest = birdType.nestSpawnPrefab != null;
-                if (hasNest)
+                if (birdType.nestSpawnPrefab != null)
                 {
                     if (nest == null)
                     {
